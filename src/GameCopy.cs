@@ -69,7 +69,7 @@ internal static class GameCopy
         // target fails to open it.
         var guard = target + ".lock";
         RejectLinks(guard);
-        using var create = new FileStream(guard, FileMode.OpenOrCreate, FileAccess.Write, FileShare.None);
+        using var lockFile = new FileStream(guard, FileMode.OpenOrCreate, FileAccess.Write, FileShare.None);
         var marker = Path.Combine(target, ".raft-online-copy");
         RejectLinks(marker);
         // Ties the copy to this build and to this exact normalized source path, so a folder made
@@ -127,13 +127,13 @@ internal static class GameCopy
         var readParameters = new ReaderParameters { InMemory = true, AssemblyResolver = resolver };
         using var game = AssemblyDefinition.ReadAssembly(original, readParameters);
         using var clientStream = new MemoryStream(payload, false);
-        using var clientCecil = AssemblyDefinition.ReadAssembly(clientStream, readParameters);
-        if (clientCecil.Name.Name != "RaftOnline.Client")
+        using var client = AssemblyDefinition.ReadAssembly(clientStream, readParameters);
+        if (client.Name.Name != "RaftOnline.Client")
         {
             throw new InvalidOperationException("Ожидается собранный RaftOnline.Client.dll.");
         }
 
-        var bootstrap = clientCecil.MainModule.GetType("RaftOnline.Client.ClientBootstrap")
+        var bootstrap = client.MainModule.GetType("RaftOnline.Client.ClientBootstrap")
             ?? throw new InvalidOperationException("В клиенте отсутствует точка запуска.");
         // SingleOrDefault also throws if more than one public static parameterless Initialize
         // exists.
@@ -256,13 +256,13 @@ internal static class GameCopy
         // Redirects the single Time.timeScale setter call in PauseMenu.Pause to the client's
         // method. The float is already on the stack, so the replacement must take it. Single
         // throws if there is no such call or more than one.
-        var singlePlayerPause = bootstrap.Methods.Single(method => method.Name == "SetPauseMenuTimeScale");
+        var setPauseMenuTimeScale = bootstrap.Methods.Single(method => method.Name == "SetPauseMenuTimeScale");
         var pause = game.MainModule.GetType("PauseMenu").Methods.Single(method => method.Name == "Pause");
         pause.Body.Instructions.Single(instruction =>
             instruction.OpCode == OpCodes.Call &&
             instruction.Operand is MethodReference call &&
             call.FullName == "System.Void UnityEngine.Time::set_timeScale(System.Single)")
-            .Operand = game.MainModule.ImportReference(singlePlayerPause);
+            .Operand = game.MainModule.ImportReference(setPauseMenuTimeScale);
         var pauseMenuType = pause.DeclaringType;
         // Runs after every return from Pause and ShowDisconnectPopup.
         AppendThis("HideWorldSaveButtons", pauseMenuType.Methods.Single(method => method.Name == "Pause"));
@@ -282,20 +282,20 @@ internal static class GameCopy
         var personController = game.MainModule.GetType("PersonController");
         // Pushes both the instance and the first argument before the hook.
         Prepend("SetDiagnosticDeckSupport", personController.Methods.Single(method => method.Name == "SetCorrectGroundParent"), 0, 1);
-        var listenerParent = personController.Methods.Single(method => method.Name == "SwitchControllerType");
+        var switchControllerType = personController.Methods.Single(method => method.Name == "SwitchControllerType");
         // Replaces the instance getter call. The instance already on the stack becomes the hook's
         // argument, and its bool result takes the getter's place.
-        listenerParent.Body.Instructions.Single(instruction =>
+        switchControllerType.Body.Instructions.Single(instruction =>
             instruction.OpCode == OpCodes.Call &&
             instruction.Operand is MethodReference call && call.FullName == "System.Boolean PersonController::get_HasRaftAsParent()")
             .Operand = BootstrapHook("HasRaftSupportForSwimming");
         Prepend("HasDiagnosticDeckContact", personController.Methods.Single(method => method.Name == "HandleSlopes"), 0);
         var update = personController.Methods.Single(method => method.Name == "Update");
         var updateIl = update.Body.GetILProcessor();
-        var first = update.Body.Instructions[0];
+        var firstUpdate = update.Body.Instructions[0];
         // Called at the start of every Update with the instance, with no way to skip the original.
-        updateIl.InsertBefore(first, updateIl.Create(OpCodes.Ldarg_0));
-        updateIl.InsertBefore(first, updateIl.Create(OpCodes.Call, BootstrapHook("UpdateDiagnosticPassenger")));
+        updateIl.InsertBefore(firstUpdate, updateIl.Create(OpCodes.Ldarg_0));
+        updateIl.InsertBefore(firstUpdate, updateIl.Create(OpCodes.Call, BootstrapHook("UpdateDiagnosticPassenger")));
         Prepend("MovesWithDiagnosticDeck", game.MainModule.GetType("Network_Player").Methods.Single(method => method.Name == "OnWorldShift"), 0);
 
         // The client DLL is written first, then the patched assembly; each file is replaced on its
