@@ -221,9 +221,8 @@ internal static class GameCopy
         ];
         // A plain notification with no branch, so the original method body always runs after
         // DeckChanged.
-        for (var i = 0; i < deckMethods.Length; i++)
+        foreach (var (typeName, methodName) in deckMethods)
         {
-            var (typeName, methodName) = deckMethods[i];
             var method = game.MainModule.GetType(typeName).Methods.Single(m => m.Name == methodName);
             var il = method.Body.GetILProcessor();
             il.InsertBefore(method.Body.Instructions[0], il.Create(OpCodes.Call, BootstrapHook("DeckChanged")));
@@ -300,7 +299,7 @@ internal static class GameCopy
 
         // The client DLL is written first, then the patched assembly; each file is replaced on its
         // own.
-        Replace(installedPayload, stream => stream.Write(payload.AsSpan()));
+        Replace(installedPayload, stream => stream.Write(payload));
         Replace(target, game.Write);
     }
 
