@@ -18,7 +18,7 @@ using System.Security.Cryptography;
 internal static class GameCopy
 {
     private const string Build = "22312909";
-    internal const string WorkingCopyName = "raft-client-22312909";
+    internal const string WorkingCopyName = "raft-client-" + Build;
     /// <summary>
     /// Compared with plain string equality against Convert.ToHexString output, which is uppercase,
     /// so this digest must stay uppercase.
